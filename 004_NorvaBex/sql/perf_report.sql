@@ -1,0 +1,33 @@
+-- 策略績效報告：StrategyDataBaseSender 呼叫 update_PerfReport 寫入，每個策略每天一列，重送則更新
+CREATE TABLE IF NOT EXISTS PerfReport (
+    StrategyID VARCHAR(64) NOT NULL,
+    DataDate CHAR(8) NOT NULL,
+    NP VARCHAR(32),
+    RR VARCHAR(32),
+    MDD VARCHAR(32),
+    MD VARCHAR(32),
+    PL VARCHAR(32),
+    PF VARCHAR(32),
+    TT VARCHAR(32),
+    WR VARCHAR(32),
+    AP VARCHAR(32),
+    AR VARCHAR(32),
+    TP VARCHAR(32),
+    ED VARCHAR(32),
+    UpdateTime TIMESTAMP NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
+    PRIMARY KEY (StrategyID, DataDate)
+) DEFAULT CHARSET = utf8;
+
+DROP PROCEDURE IF EXISTS update_PerfReport;
+DELIMITER //
+CREATE PROCEDURE update_PerfReport(
+    IN _StrategyID VARCHAR(64), IN _NP VARCHAR(32), IN _RR VARCHAR(32), IN _MDD VARCHAR(32), IN _MD VARCHAR(32),
+    IN _PL VARCHAR(32), IN _PF VARCHAR(32), IN _TT VARCHAR(32), IN _WR VARCHAR(32), IN _AP VARCHAR(32),
+    IN _AR VARCHAR(32), IN _TP VARCHAR(32), IN _ED VARCHAR(32), IN _DataDate CHAR(8))
+BEGIN
+    INSERT INTO PerfReport (StrategyID, DataDate, NP, RR, MDD, MD, PL, PF, TT, WR, AP, AR, TP, ED)
+    VALUES (_StrategyID, _DataDate, _NP, _RR, _MDD, _MD, _PL, _PF, _TT, _WR, _AP, _AR, _TP, _ED)
+    ON DUPLICATE KEY UPDATE NP = _NP, RR = _RR, MDD = _MDD, MD = _MD, PL = _PL, PF = _PF, TT = _TT,
+        WR = _WR, AP = _AP, AR = _AR, TP = _TP, ED = _ED;
+END //
+DELIMITER ;
