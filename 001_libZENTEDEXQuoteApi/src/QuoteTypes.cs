@@ -64,6 +64,8 @@ namespace libZENTEDEXQuoteApi
 		public int TotalSub => TotalWash + TotalDisplay;
 		public bool HasWash => TotalWash > 0;
 		public bool HasDisplay => TotalDisplay > 0;
+
+		public override string ToString() => $"{cComm} SubFlag={SubFlag} TotalWash={TotalWash} TotalDisplay={TotalDisplay}";
 	}
 
 	/// <summary>

@@ -27,7 +27,7 @@ namespace Core.BaseBroker
     /// <summary>
     /// 第二隻腳（價差單），Empty/N 為無
     /// </summary>
-    public enum BrokerSymbolSide2 { Empty, N }
+    public enum BrokerSymbolSide2 { Empty, N = Empty }
 
     [Flags]
     public enum AccMarket { None = 0, TWSEOP = 1, RCOP = 2 }

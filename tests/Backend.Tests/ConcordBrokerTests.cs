@@ -122,6 +122,10 @@ namespace Backend.Tests
             Order tw = Send("TXF.202612", MarketType.TWSEOP, 0, -3, OrderPType.Market);
             Order rc = Send("ES.202612", MarketType.RCOP, 6100, 1, OrderPType.Limit, "CME");
             Wait(() => tw.State == OrderState.DealCompleted && rc.State == OrderState.DealCompleted);
+            Assert.That(((ConcordBroker.ConcordOrder)tw).LegType, Is.EqualTo("1"));
+            string sent = System.IO.File.ReadAllLines(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "Log.log"))
+                .Last(l => l.Contains("Send: ") && l.Contains("|20020="));
+            Assert.That(sent, Does.Contain("|20020=|").And.Contain("|20023=|"));
 
             _broker.QueryInventory(_accounts[0]);
             Assert.That(inventory.Select(i => i.Market + " " + i.Symbol.SymbolID + " " + i.Symbol.YYYYMM + " " + i.BuySell + " " + i.Quantity),

@@ -54,9 +54,13 @@ namespace Backend.Tests
         [Test]
         public void TicksReachOnReceiveAndFunGetQuote()
         {
+            var trace = new List<string>();
+            _api.OnTraceLog += msg => { lock (trace) trace.Add(msg); };
+            _api.FunSetTraceLog(true);
             Assert.That(_api.ConnectState, Is.True);
             _api.FunSubscribeCommodity("TAIFEX", "TXF", true, true);
             Wait(() => TickCount("TXF") >= 2);
+            lock (trace) Assert.That(trace, Has.Member("行情訂閱計數: TXF SubFlag=True TotalWash=1 TotalDisplay=0"));
 
             string[] tick;
             lock (_ticks) tick = _ticks[_ticks.Count - 1].Split('|');
