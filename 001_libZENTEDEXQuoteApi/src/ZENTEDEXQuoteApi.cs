@@ -239,7 +239,7 @@ namespace libZENTEDEXQuoteApi
             // loop sees IsStop and leaves.
             lock (_connectLock)
 			{
-				if (m_Pipe != null && m_Pipe.IsConnected)
+				if (m_Pipe != null)
 				{
 					m_Pipe.Close();
 					m_Pipe.Dispose();
@@ -252,8 +252,8 @@ namespace libZENTEDEXQuoteApi
 		}
 		/// <summary>
 		/// Pipe read callback. Only one read is outstanding at a time, and the next read is started
-		/// at the end of this method. A disconnected pipe or any exception ends the chain without a
-		/// new read.
+		/// at the end of this method. A disconnected or closed pipe, or any exception, ends the chain
+		/// without a new read.
 		/// </summary>
 		private void ReadPipe(IAsyncResult Ar)
 		{
@@ -270,7 +270,12 @@ namespace libZENTEDEXQuoteApi
 					OnTraceLog?.Invoke($"{DateTime.Now.ToLocalTime()}--行情Api 接收行情資料 ReadPipe({Ar.ToString()})");
 				}
 
-				m_Pipe.EndRead(Ar);
+				// Zero bytes means the server closed the pipe, so reading ends here.
+				if (m_Pipe.EndRead(Ar) == 0)
+				{
+					OnConnectState?.Invoke(0, "Pipe連線中斷");
+					return;
+				}
 				
 				// The message ends at the first zero byte, which works because the buffer is
 				// zeroed after each read. A read that fills all 8096 bytes has no zero, so IndexOf
@@ -713,14 +718,22 @@ namespace libZENTEDEXQuoteApi
 						if (!this.m_Pipe.IsConnected)
 						{
 							this._canConnect = false;
-							// A timeout of 0 means connect without a time limit.
+							// A timeout of 0 means connect without a time limit, tried in one-second
+							// steps so that a Disconnect in between is seen at the top of the loop.
 							if (this.m_iConnectTimeout != 0)
 							{
 								this.m_Pipe.Connect(this.m_iConnectTimeout);
 							}
 							else
 							{
-								this.m_Pipe.Connect();
+								try
+								{
+									this.m_Pipe.Connect(1000);
+								}
+								catch (TimeoutException)
+								{
+									continue;
+								}
 							}
 						}
 						break;

@@ -92,6 +92,7 @@ namespace ConcordBroker
 
         protected override void doDisconnect()
         {
+            _reConnectTimer.Change(-1, -1);
             DisableConnect();
         }
 
@@ -641,7 +642,7 @@ namespace ConcordBroker
                 if (jump < 1)
                 {
                     int decimalLen = jump.ToString().Substring(jump.ToString().IndexOf('.'), jump.ToString().Length - jump.ToString().IndexOf('.') - 1).Length;
-                    dFraPrice = dFraPrice * Math.Pow(10, decimalLen) / Math.Pow(10, decimalLen);
+                    dFraPrice = dFraPrice * Math.Pow(10, decimalLen) / Math.Pow(10, pow);
                 }
                 else
                 {
@@ -792,7 +793,7 @@ namespace ConcordBroker
                     comkind2 = sb.Cate2 == CommodityCategory.Future ? "F" : "O";
                     code2 = sb.SymbolID2;
                     ym2 = sb.YYYYMM2.ToString();
-                    pc2 = sb.IsOption ? (sb.OptType == OptionType.Call ? "C" : "P") : "N";
+                    pc2 = sb.Cate2 == CommodityCategory.Option ? (sb.OptType2 == OptionType.Call ? "C" : "P") : "N";
                 }
 
                 double price = order.O_Price;
@@ -925,8 +926,8 @@ namespace ConcordBroker
                     "O",
                     order.Symbol.O_Exchange,
                     order.LegType, order.O_BSCode1, order.Symbol.Cate == CommodityCategory.Future ? "F" : "O",
-                    order.Symbol.SymbolID, string.Format("{0}", order.Symbol.YYYYMM), order.Symbol.OptStrikPrice, (order.Symbol.OptType == OptionType.Call ? "C" : "P"),
-                    order.O_BSCode2, order.Symbol.Cate == CommodityCategory.Future ? "F" : "O", order.Symbol.O_Code2, string.Format("{0}", order.Symbol.YYYYMM2), order.Symbol.OptStrikPrice2, (order.Symbol.OptType2 == OptionType.Call ? "C" : "P"),
+                    order.Symbol.SymbolID, string.Format("{0}", order.Symbol.YYYYMM), order.Symbol.OptStrikPrice, (order.Symbol.IsOption ? (order.Symbol.OptType == OptionType.Call ? "C" : "P") : "N"),
+                    order.O_BSCode2, order.Symbol.Cate2 == CommodityCategory.Future ? "F" : "O", order.Symbol.O_Code2, string.Format("{0}", order.Symbol.YYYYMM2), order.Symbol.OptStrikPrice2, (order.Symbol.Cate2 == CommodityCategory.Option ? (order.Symbol.OptType2 == OptionType.Call ? "C" : "P") : "N"),
                     order.PriceType, order.O_Price, 0, 0, order.O_TriggerPrice, 0, 0, order.O_Quantity.ToString(), order.DayTradeFlag,
                     order.OrdCond, order.OffSet, AE, clearText, signresult, certNo, idno);
 
@@ -1145,7 +1146,7 @@ namespace ConcordBroker
                 else
                 {
                     //data error
-                    reply = ReplyWork.BuildCancelOKReply(ackKeyForMain, -cancelCount, 0, market.ToString(), msgb);
+                    reply = ReplyWork.BuildCancelOKReply(ackKeyForMain, 0, 0, market.ToString(), msgb);
                 }
 
                 _orderPool.SendWork(reply);
@@ -1323,7 +1324,7 @@ namespace ConcordBroker
 
             order.LastTime = reply.ReceivedTime;
 
-            var dr = DealReplyData.BuildDealbySingle(reply.DealTime, reply.DealPrice, reply.DealQty);
+            var dr = DealReplyData.BuildDealbySingle(dealTime, reply.DealPrice, reply.DealQty);
 
             this._orderPool.OnDeal(dr, reply, order);
             bool iscomplete = (order.State == OrderState.DealCompleted);
@@ -1531,7 +1532,7 @@ namespace ConcordBroker
                 if (order.Symbol.Side2 != BrokerSymbolSide2.N)
                 {
                     orderContent += string.Format(",{0},{1},{2},{3}",
-                        order.Symbol.YYYYMM2, order.Symbol.OptStrikPrice2 * 10, order.Symbol.OptType == OptionType.Call ? "1" : order.Symbol.OptType == OptionType.Put ? "2" : "0",
+                        order.Symbol.YYYYMM2, order.Symbol.OptStrikPrice2 * 10, order.Symbol.OptType2 == OptionType.Call ? "1" : order.Symbol.OptType2 == OptionType.Put ? "2" : "0",
                         string.IsNullOrEmpty(order.O_BSCode2) ? "0" : order.O_BSCode2 == "B" ? "1" : "2");
                 }
                 else

@@ -300,6 +300,7 @@ namespace ConcordBroker
             else
                 this["20046"] = qty;
             this["20032"] = dayTrade;
+            this["59"] = ordCond;
             this["77"] = offset;
             this["10000"] = "R";
         }

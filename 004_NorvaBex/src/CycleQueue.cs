@@ -27,8 +27,20 @@ internal class CycleQueue<T>
 
     public void SetMaxCount(int iMax)
     {
-        // Capacity is iMax+1 slots. Calling this again after construction changes m_iMax but never
-        // reallocates m_Data, so a larger value lets indices run past the array.
+        // Capacity is iMax+1 slots. A larger value after construction moves the queued items, in
+        // order, into a new array of that size.
+        if (this.m_Data != null && this.m_Data.Length < iMax + 1)
+        {
+            T[] data = new T[iMax + 1];
+            int iCount = 0;
+            while (this.Count > 0)
+            {
+                data[iCount++] = this.Dequeue();
+            }
+            this.m_Data = data;
+            this.m_iBeg = 0;
+            this.m_iEnd = iCount;
+        }
         this.m_iMax = iMax + 1;
         if (this.m_Data == null)
         {

@@ -33,13 +33,12 @@ internal class IniFile
     }
 
     /// <summary>
-    /// Comment lines starting with '#' are dropped. A line with no '=' gives IndexOf -1 and
-    /// Substring throws.
+    /// Comment lines starting with '#' and lines with no '=' are dropped.
     /// </summary>
     public string[] GetKeys(string section)
     {
         return this.GetSection(section)
-            .Where(o => !o.Trim().StartsWith("#"))
+            .Where(o => !o.Trim().StartsWith("#") && o.Contains("="))
             .Select(o => o.Substring(0, o.IndexOf("="))).ToArray();
     }
 

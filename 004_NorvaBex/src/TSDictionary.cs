@@ -7,7 +7,8 @@ using System.Threading;
 
 /// <summary>
 /// Every operation tries the lock for up to the configured timeout and throws TimeoutException if
-/// it cannot enter. The indexer get, Count and TryGetValue read without locking.
+/// it cannot enter. The indexer and TryGetValue wait for the lock with no limit; Count reads
+/// without locking.
 /// </summary>
 [Obsolete("尚未完整測試-20230516")]
 internal class TSDictionary<TKey, TValue>
@@ -156,7 +157,10 @@ internal class TSDictionary<TKey, TValue>
     {
         get
         {
-            return this._baseDic[key];
+            lock (this._locker)
+            {
+                return this._baseDic[key];
+            }
         }
 
         set
@@ -457,8 +461,10 @@ internal class TSDictionary<TKey, TValue>
 
     public bool TryGetValue(TKey key, out TValue value)
     {
-        // Unlocked read; a concurrent write can run at the same time.
-        return this._baseDic.TryGetValue(key, out value);
+        lock (this._locker)
+        {
+            return this._baseDic.TryGetValue(key, out value);
+        }
     }
 
     IEnumerator IEnumerable.GetEnumerator()

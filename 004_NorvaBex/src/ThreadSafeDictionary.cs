@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// Only writes, Remove and TryGetValue take the lock. The indexer get, ContainsKey and enumeration
-/// go straight to the base Dictionary. The methods hide rather than override, so calls through a
+/// Writes, the indexer get, ContainsKey, Remove and TryGetValue take the lock. Enumeration goes
+/// straight to the base Dictionary. The methods hide rather than override, so calls through a
 /// Dictionary or IDictionary reference skip the lock.
 /// </summary>
 internal class ThreadSafeDictionary<TKey, TValue> : Dictionary<TKey, TValue>
@@ -15,7 +15,10 @@ internal class ThreadSafeDictionary<TKey, TValue> : Dictionary<TKey, TValue>
     {
         get
         {
-            return base[key];
+            lock (_lock)
+            {
+                return base[key];
+            }
         }
         set
         {
@@ -39,6 +42,14 @@ internal class ThreadSafeDictionary<TKey, TValue> : Dictionary<TKey, TValue>
         lock (_lock)
         {
             base.Clear();
+        }
+    }
+
+    public new bool ContainsKey(TKey key)
+    {
+        lock (_lock)
+        {
+            return base.ContainsKey(key);
         }
     }
 

@@ -1,5 +1,6 @@
 /*
- * 替身（stub）：Windows kernel32 的 GetPrivateProfileString / WritePrivateProfileString，
+ * 替身（stub）：Windows kernel32 的 GetPrivateProfileString / WritePrivateProfileString /
+ * GetPrivateProfileSection，
  * 這台機器沒有 kernel32，Mono 依 NorvaBex.dll.config 的 dllmap 改載入本函式庫。
  * 讀寫真正的 INI 檔：[區段] 與 key=value 列，區段與鍵不分大小寫。
  * 建置: gcc -shared -fPIC -o libkernel32ini.so kernel32ini.c
@@ -63,6 +64,25 @@ unsigned int GetPrivateProfileString(const char *section, const char *key, const
     if (size > 0) { strncpy(ret, found, size - 1); ret[size - 1] = '\0'; }
     free(text);
     return size > 0 ? (unsigned int)strlen(ret) : 0;
+}
+
+/* 區段內每個非空白列以 NUL 結尾依序放入 ret，最後再加一個 NUL；傳回不含最後 NUL 的字元數 */
+unsigned int GetPrivateProfileSection(const char *section, char *ret, unsigned int size, const char *path)
+{
+    char *text = read_all(path), *line, *save = NULL;
+    unsigned int n = 0;
+    int in_section = 0;
+    for (line = strtok_r(text, "\r\n", &save); line; line = strtok_r(NULL, "\r\n", &save)) {
+        char *t = trim(line);
+        size_t len = strlen(t);
+        if (t[0] == '[') { in_section = is_section(t, section); continue; }
+        if (!in_section || len == 0 || n + len + 2 > size) continue;
+        memcpy(ret + n, t, len + 1);
+        n += (unsigned int)len + 1;
+    }
+    if (size > 0) ret[n] = '\0';
+    free(text);
+    return n;
 }
 
 /* val 為 NULL 時刪除鍵，key 為 NULL 時刪除整個區段 */

@@ -114,6 +114,20 @@ namespace Backend.Tests
         }
 
         [Test]
+        public void ForeignOrderSendsItsConditionAndFractionPriceAndIsCanceled()
+        {
+            Connect("A123456789", "1234", StateFlag.CONNECTED);
+            Order order = Send("ZN.202612", MarketType.RCOP, 110.390625, 1, OrderPType.Limit, "CBT");
+            Wait(() => order.State == OrderState.Working);
+            Assert.That(_broker.CancelOrder(order), Is.True);
+            Wait(() => order.State == OrderState.Canceled);
+
+            string[] log = System.IO.File.ReadAllLines(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "Log.log"));
+            Assert.That(log.Last(l => l.Contains("Send: ") && l.Contains("|20011=ZN|")), Does.Contain("|44=110.125|").And.Contain("|59=1|"));
+            Assert.That(log.Last(l => l.Contains("Cancel: ") && l.Contains("|20011=ZN|")), Does.Contain("|20022=N|").And.Contain("|59=1|"));
+        }
+
+        [Test]
         public void InventoryShowsFilledPositionsOfBothMarkets()
         {
             Connect("A123456789", "1234", StateFlag.CONNECTED);

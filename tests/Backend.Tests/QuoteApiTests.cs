@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO.Pipes;
 using System.Threading;
 using libZENTEDEXQuoteApi;
 using NUnit.Framework;
@@ -92,6 +93,36 @@ namespace Backend.Tests
             _api.FunSubscribeCommodity("TAIFEX", "", true, true);
             Wait(() => { lock (_errors) return _errors.Exists(e => e.Contains("行情訂閱失敗[E]")); });
             Assert.That(_api.FunGetQuote("TAIFEX", "", out _), Is.False);
+        }
+
+        [Test]
+        public void ConnectWorksAgainAfterNoServerOrAClosedPipe()
+        {
+            string pipe = "QuoteLate" + Guid.NewGuid().ToString("N");
+            var api = new ZENTEDEXQuoteApi("YOUR-ALLOW-KEY");
+            int state = int.MinValue;
+            api.OnConnectState += (s, msg) => state = s;
+            api.OnErrorLog += msg => { lock (_errors) _errors.Add(msg); };
+            api.FunInitalQuot(0, pipe);
+            api.Connect(0);
+            Thread.Sleep(1500);
+            Assert.That(System.Threading.Tasks.Task.Run(() => api.Disconnect()).Wait(5000), Is.True);
+
+            using (var server = new NamedPipeServerStream(pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+            {
+                api.Connect(5000);
+                Assert.That(server.WaitForConnectionAsync().Wait(5000), Is.True);
+                Wait(() => state == 1);
+            }
+            Wait(() => state == 0);
+            Thread.Sleep(300);
+            lock (_errors) Assert.That(_errors, Is.Empty);
+
+            api.Disconnect();
+            new Thread(() => new QuoteServer.QuoteServer(pipe).Run()) { IsBackground = true }.Start();
+            api.Connect(5000);
+            Wait(() => state == 1);
+            api.Disconnect();
         }
 
         [Test]

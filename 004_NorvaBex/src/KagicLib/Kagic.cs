@@ -81,7 +81,8 @@ namespace KagicLib
 
         public void Dispose()
         {
-            OnDataTriggered = null;
+            if (Initialized)
+                OnDataTriggered = null;
         }
     }
 }

@@ -31,7 +31,7 @@ namespace WebUrl45
                 var uri = string.Empty;
                 if (_data != null && _data.Count > 0)
                 {
-                    if(uri.Contains("?")) 
+                    if(HasUri && Uri.Contains("?")) 
                         uri = uri + "&" + ParseUriString(_data);
                     else
                         uri = uri + "?" + ParseUriString(_data);
@@ -250,7 +250,7 @@ namespace WebUrl45
             {
                 foreach (var value in item.Value)
                 {
-                    sb.AppendFormat("{0}{1}={2}", split, item.Key, System.Uri.EscapeDataString(value));
+                    sb.AppendFormat("{0}{1}={2}", split, System.Uri.EscapeDataString(item.Key), System.Uri.EscapeDataString(value));
                     split = "&";
                 }
             }
@@ -374,7 +374,8 @@ namespace WebUrl45
                     file_name = _DEFAULT_FILE_NAME;
 
                 var bytes = new byte[stream.Length];
-                stream.Read(bytes, 0, bytes.Length);
+                stream.Seek(0, SeekOrigin.Begin);
+                stream.CopyTo(new MemoryStream(bytes));
                 stream.Seek(0, SeekOrigin.Begin);
 
                 return UploadFile.Load(bytes, file_name);
@@ -460,7 +461,7 @@ namespace WebUrl45
 
         public void WithHeader(HttpRequestHeader header, string value)
         {
-            var h = header.ToString();
+            var h = System.Text.RegularExpressions.Regex.Replace(header.ToString(), "(?<=[a-z])(?=[A-Z])", "-");
             WithHeader(h, value);
         }
 
@@ -477,7 +478,7 @@ namespace WebUrl45
 
         public void RemoveHeader(HttpRequestHeader header)
         {
-            var h = header.ToString();
+            var h = System.Text.RegularExpressions.Regex.Replace(header.ToString(), "(?<=[a-z])(?=[A-Z])", "-");
             RemoveHeader(h);
         }
 

@@ -162,7 +162,7 @@ namespace WebUrl45.Helper
 
         private static string GetExtension(Uri uri)
         {
-            var strUri = uri.ToString();
+            var strUri = uri.ToString().Split('?', '#')[0];
             var split = strUri.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var str in split.Reverse())
             {
