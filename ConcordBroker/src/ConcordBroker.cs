@@ -92,7 +92,7 @@ namespace ConcordBroker
 
         protected override void doDisconnect()
         {
-            _reConnectTimer.Change(-1, -1);
+            _reConnectTimer.Change(Timeout.Infinite, Timeout.Infinite);
             DisableConnect();
         }
 
@@ -197,7 +197,7 @@ namespace ConcordBroker
                             {
                                 RpInventory inv = new RpInventory();
                                 inv.Account = acc;
-                                inv.Symbol = new Symbol(symbolCode, (string)null, default(MarketType), default(CommodityCategory));
+                                inv.Symbol = new Symbol(symbolCode, null, default(MarketType), default(CommodityCategory));
                                 inv.BuySell = netQty >= 0 ? BuySell.Buy : BuySell.Sell;
                                 inv.Market = MarketType.TWSEOP;
                                 inv.Quantity = Math.Abs(netQty);
@@ -230,7 +230,7 @@ namespace ConcordBroker
                         switch (kind)
                         {
                             case "0":
-                                symbol = new Symbol(code, (string)null, default(MarketType), default(CommodityCategory))
+                                symbol = new Symbol(code, null, default(MarketType), default(CommodityCategory))
                                 {
                                     Cate = CommodityCategory.Future,
                                     Market = MarketType.RCOP,
@@ -239,7 +239,7 @@ namespace ConcordBroker
                                 };
                                 break;
                             case "1":
-                                symbol = new Symbol(code, (string)null, default(MarketType), default(CommodityCategory))
+                                symbol = new Symbol(code, null, default(MarketType), default(CommodityCategory))
                                 {
                                     Cate = CommodityCategory.Option,
                                     Market = MarketType.RCOP
@@ -378,7 +378,7 @@ namespace ConcordBroker
 
                 if (rowdata.Length >= 7)
                 {
-                    string accKey = AccRec.GenerateAccKey(rowdata[3], rowdata[4], "");
+                    string accKey = AccRec.GenerateAccKey(rowdata[(int)AccountInfo.BrkNo], rowdata[(int)AccountInfo.AcNo], "");
 
                     AccRec acc = AccRec.FetchAccRec(accKey);
                     acc.ID = ConnectID;
@@ -405,7 +405,7 @@ namespace ConcordBroker
                             acc.AccMarket |= AccMarket.RCOP;
                         }
 
-                        acc.AccName = rowdata[2];
+                        acc.AccName = rowdata[(int)AccountInfo.Name];
                         acc.ID = ConnectID;
 
                         ConcordsDigSgn.ConcordsDigSgnCreater signer = new ConcordsDigSgn.ConcordsDigSgnCreater();
@@ -450,7 +450,7 @@ namespace ConcordBroker
 
                         string err;
                         AccRecs accs;
-                        bool acRst = QueryAccountInfo(market, out accs , out err);
+                        QueryAccountInfo(market, out accs , out err);
 
                         if (_isFutLogin && _isFrFutLogin)
                         {
@@ -485,12 +485,12 @@ namespace ConcordBroker
 
         private void Timer_Reconnect(object state)
         {
-            this._reConnectTimer.Change(-1, -1);
+            this._reConnectTimer.Change(Timeout.Infinite, Timeout.Infinite);
             try
             {
                 string rmsg = "";
                 string rcode = client?.Login(_connParam.ConnectID, _connParam.ConnectPwd, _connParam.ConnectHost, out rmsg);
-                InfoLog(string.Format("連線異常-頻繁重複登入，重新登入..."));
+                InfoLog("連線異常-頻繁重複登入，重新登入...");
 
                 if (rcode != "101")
                 {
@@ -501,7 +501,7 @@ namespace ConcordBroker
             {
                 ErrorLog(string.Format("連線異常-頻繁重複登入，重新登入失敗: message = {0}", ex.Message));
                 doConnectionState(StateFlag.FAIL, string.Format("連線異常-頻繁重複登入，重新登入失敗: message = {0}", ex.Message));
-                this._reConnectTimer.Change(1000 * 3, -1);
+                this._reConnectTimer.Change(1000 * 3, Timeout.Infinite);
             }
         }
 
@@ -536,7 +536,7 @@ namespace ConcordBroker
                             client.Logout(out msg);
                             InfoLog("連線異常-頻繁重複登入，執行Logout後三秒重新登入: msg=" + msg);
 
-                            this._reConnectTimer.Change(1000 * 3, -1);
+                            this._reConnectTimer.Change(1000 * 3, Timeout.Infinite);
                         }
                     }
                     break;
@@ -613,11 +613,11 @@ namespace ConcordBroker
             }
         }
 
-        RfCommodityInfo GetRfCommdityInfo(string symbolID)
+        RfCommodityInfo GetRfCommodityInfo(string symbolID)
         {
-            if(symbolID != null && _rfCommodityMap.TryGetValue(symbolID, out RfCommodityInfo commdity))
+            if(symbolID != null && _rfCommodityMap.TryGetValue(symbolID, out RfCommodityInfo commodity))
             {
-                return commdity;
+                return commodity;
             }
             return null;
         }
@@ -628,7 +628,7 @@ namespace ConcordBroker
             string FraPrice = "0";
             string PriceDen = string.Empty;
 
-            AssignPrice123(strPrice, dPrice, out IntPrice, out FraPrice, out PriceDen, denominator, jump);
+            AssignPriceParts(strPrice, dPrice, out IntPrice, out FraPrice, out PriceDen, denominator, jump);
 
             double dIntPrice = 0;
             double dFraPrice = 0;
@@ -656,7 +656,7 @@ namespace ConcordBroker
             }
         }
 
-        public void AssignPrice123(string pri, double origpri, out string p1, out string p2, out string p3, int den, double jump)
+        public void AssignPriceParts(string pri, double origpri, out string p1, out string p2, out string p3, int den, double jump)
         {
             double priNum = 0;
             double.TryParse(pri, out priNum);
@@ -799,7 +799,7 @@ namespace ConcordBroker
                 double price = order.O_Price;
                 double tprice = order.O_TriggerPrice;
 
-                RfCommodityInfo cinfo = GetRfCommdityInfo(sb.SymbolID);
+                RfCommodityInfo cinfo = GetRfCommodityInfo(sb.SymbolID);
                 if (cinfo != null)
                 {
                     ex = cinfo.ExhID;
@@ -975,7 +975,6 @@ namespace ConcordBroker
                 {
                     //FE,FF 執行方式須由BRKSeq 電文的"本文種類"決定
                     var ext = msgb["150"];      //8 or 9 Execution type
-                    var ack = msgb["20103"];
                     var sts = msgb["103"];      // FE, FF Order status
                     InfoLog("MsgType=" + mt + ", ExecType=" + ext + ", StateCode=" + sts);
                     if (ext != null)
@@ -1161,7 +1160,6 @@ namespace ConcordBroker
                 ackKey = msgb["41"];
             }
             string report = msgb["10002"];
-            string code = msgb["103"];
             string rmsg = msgb["58"];
 
             ReplyWork reply;
@@ -1205,14 +1203,14 @@ namespace ConcordBroker
                 dateFormat = "yyyyMMdd-HHmmssff";
             }
 
-            string buf = msgb["37"];
+            string ordno = msgb["37"];
             string matq = msgb["32"];            //成交數量
             string prc = msgb["31"];            //成交價格
             string cancelq = msgb["151"];        //可成交數量 - 成交數量 = 取消數量 
-            string tmatq = DateTime.ParseExact(msgb["60"], dateFormat, CultureInfo.InvariantCulture).ToString("HHmmssfff");   //transact time
+            string dealTime = DateTime.ParseExact(msgb["60"], dateFormat, CultureInfo.InvariantCulture).ToString("HHmmssfff");   //transact time
 
             InfoLog(string.Format("成交回報: ReplyKey={0}, 委託書號={1}, 成交數量={2}, 撮合取消數量={3}, 成交價格={4:#,0}",
-                ackKey, buf, matq, cancelq, prc));
+                ackKey, ordno, matq, cancelq, prc));
 
             ReplyWork reply;
 
@@ -1225,13 +1223,13 @@ namespace ConcordBroker
                 vcancelq -= vmatq;      //cancelq為成交數量+撮合取消數量, 需先減去成交數量才是取消數量
 
                 InfoLog(string.Format("成交回報: ReplyKey={0}, 委託書號={1}, 未成交取消數量={2}",
-                ackKey, buf, vcancelq));
+                ackKey, ordno, vcancelq));
             }
 
             if (vmatq > 0)          //收到撮合成交數量
             {
                 double dprc = double.Parse(prc);
-                reply = ReplyWork.BuildDealReply(ackKey, vmatq, dprc, tmatq, "", msgb);
+                reply = ReplyWork.BuildDealReply(ackKey, vmatq, dprc, dealTime, "", msgb);
                 _orderPool.SendWork(reply);
             }
 
@@ -1245,7 +1243,6 @@ namespace ConcordBroker
         private void OnOrdDynamicRejectImp(FutMarket market, MessageBuilder msgb)
         {
             string ackKey = msgb["41"];
-            string code = msgb["103"];
             string rmsg = msgb["58"];
 
             ReplyWork reply = ReplyWork.BuildCancelOKReply(ackKey, 0, 0, rmsg, msgb);
@@ -1269,9 +1266,7 @@ namespace ConcordBroker
 
             if (reply.RequestSuccess)       //送單成功
             {
-                ConcordOrderResult result = ConcordOrderResult.ParseResult(string.Format("{0}|{1}|{2}", ackkey, (long)(string.IsNullOrEmpty(msg) ? 0L : 0xFF000001L), msg));
-                var errCode = result.BrokerResultCode;
-                var errMsg = result.Message;
+                ConcordOrderResult result = ConcordOrderResult.ParseResult(string.Format("{0}|{1}|{2}", ackkey, string.IsNullOrEmpty(msg) ? 0L : 0xFF000001L, msg));
 
                 SaveCancelOrder(ackkey, order);
                 this._orderPool.OnSendOk(reply, order);
@@ -1341,8 +1336,6 @@ namespace ConcordBroker
 
             if (reply.RequestSuccess)       //收単成功
             {
-                var sr = reply.OriginalData;
-
                 this._orderPool.OnCancelOk(reply, order);
                 this.OnOrderReply?.Invoke(OrderReplyFlag.CANCEL_OK, order, "", order.CanceledQuantity);
             }
@@ -1357,40 +1350,40 @@ namespace ConcordBroker
 
         #region 連線事件
 
-        private void Client_OnFGeneralReport(string arg1, string arg2)
+        private void Client_OnFGeneralReport(string code, string msg)
         {
             lock (_connectLocker)
             {
-                OnGeneralReport(FutMarket.Fut, arg1, arg2);
+                OnGeneralReport(FutMarket.Fut, code, msg);
             }
         }
 
-        private void Client_OnFFGeneralReport(string arg1, string arg2)
+        private void Client_OnFFGeneralReport(string code, string msg)
         {
             lock (_connectLocker)
             {
-                OnGeneralReport(FutMarket.FrFut, arg1, arg2);
+                OnGeneralReport(FutMarket.FrFut, code, msg);
             }
         }
 
-        private void Client_OnFErrorReport(string arg1, string arg2)
+        private void Client_OnFErrorReport(string code, string msg)
         {
-            OnErrorReport(FutMarket.Fut, arg1, arg2);
+            OnErrorReport(FutMarket.Fut, code, msg);
         }
 
-        private void Client_OnFFErrorReport(string arg1, string arg2)
+        private void Client_OnFFErrorReport(string code, string msg)
         {
-            OnErrorReport(FutMarket.FrFut, arg1, arg2);
+            OnErrorReport(FutMarket.FrFut, code, msg);
         }
 
-        private void Client_OnFOrderReport(string arg1, string arg2)
+        private void Client_OnFOrderReport(string code, string msg)
         {
-            OnOrderReport(FutMarket.Fut, arg1, arg2);
+            OnOrderReport(FutMarket.Fut, code, msg);
         }
 
-        private void Client_OnFFOrderReport(string arg1, string arg2)
+        private void Client_OnFFOrderReport(string code, string msg)
         {
-            OnOrderReport(FutMarket.FrFut, arg1, arg2);
+            OnOrderReport(FutMarket.FrFut, code, msg);
         }
 
         #endregion
@@ -1490,7 +1483,7 @@ namespace ConcordBroker
             if (!_accAgentMap.TryGetValue(acc.AccKey, out string[] aeno))
                 return null;
 
-            return aeno[5];
+            return aeno[(int)AccountInfo.AeNo];
         }
 
         public int GetDateYYYYMMDD(DateTime dt)
@@ -1544,7 +1537,7 @@ namespace ConcordBroker
             }
 
             // 委託類別
-            orderContent += order.O_PType == OrderPType.Market ? string.Format(",,10") : string.Format(",{0},0", order.O_Price);
+            orderContent += order.O_PType == OrderPType.Market ? ",,10" : string.Format(",{0},0", order.O_Price);
 
             if (order.Symbol.Cate == CommodityCategory.Stock)
             {
