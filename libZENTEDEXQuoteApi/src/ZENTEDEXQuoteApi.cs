@@ -192,26 +192,26 @@ namespace libZENTEDEXQuoteApi
 		{
 			// Used only to word the error log.
 			string op = bSub ? "" : "解";
-			string szBuf = null;
+			string szRequest = null;
 			if (bSub)
 			{
-				szBuf = $"S|{sExch}|{sComm}|Deal";
+				szRequest = $"S|{sExch}|{sComm}|Deal";
 			}
 			else
 			{
-				szBuf = $"U|{sExch}|{sComm}|Deal";
+				szRequest = $"U|{sExch}|{sComm}|Deal";
 			}
 			
 			try
 			{
 				lock (_subQueueLock)
 				{
-					_subQueue.Enqueue(szBuf);
+					_subQueue.Enqueue(szRequest);
 				}
 			}
 			catch (Exception e)
 			{
-				OnErrorLog?.Invoke($"{DateTime.Now.ToLocalTime()}--行情Api 傳送{op}訂閱行情 SendSubscribe({szBuf}) -> Error({e.Message})\n{e.GetSimplifiedStackTrace()}");
+				OnErrorLog?.Invoke($"{DateTime.Now.ToLocalTime()}--行情Api 傳送{op}訂閱行情 SendSubscribe({szRequest}) -> Error({e.Message})\n{e.GetSimplifiedStackTrace()}");
 
 				return -1;
 			}
@@ -267,7 +267,7 @@ namespace libZENTEDEXQuoteApi
 		
 				if (IsTraceLog)
 				{
-					OnTraceLog?.Invoke($"{DateTime.Now.ToLocalTime()}--行情Api 接收行情資料 ReadPipe({Ar.ToString()})");
+					OnTraceLog?.Invoke($"{DateTime.Now.ToLocalTime()}--行情Api 接收行情資料 ReadPipe({Ar})");
 				}
 
 				// Zero bytes means the server closed the pipe, so reading ends here.
@@ -350,7 +350,7 @@ namespace libZENTEDEXQuoteApi
 										this._resend.Add(new SubscribeObj()
 										{
 											Exch = sSubDeal[1],
-											Conn = sSubDeal[2],
+											Comm = sSubDeal[2],
 										});
 									}
 									break;
@@ -374,7 +374,7 @@ namespace libZENTEDEXQuoteApi
 										OnLog?.Invoke($"{DateTime.Now.ToLocalTime()}--行情Api 重新訂閱商品[{state}]:({msg})");
 										foreach (var x in param)
 										{
-											this.SendSubscribe(true, x.Exch, x.Conn);
+											this.SendSubscribe(true, x.Exch, x.Comm);
 										}
 									});
 
@@ -992,13 +992,12 @@ namespace libZENTEDEXQuoteApi
 #region ********************** Other
 
 		/// <summary>
-		/// Holds the exchange and commodity of a rejected subscription; Conn carries the commodity
-		/// code.
+		/// Holds the exchange and commodity of a rejected subscription.
 		/// </summary>
 		private class SubscribeObj
 		{
 			public string Exch { get; set; }
-			public string Conn { get; set; }
+			public string Comm { get; set; }
 		}
 #endregion
 	}
