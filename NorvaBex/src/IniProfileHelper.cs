@@ -46,7 +46,7 @@ internal static class IniProfileHelper
         // it.
         IniProfileHelper.GetPrivateProfileString(section, key, def, sb, 255, path);
 
-        return sb.ToString()?.Trim();
+        return sb.ToString().Trim();
     }
 
     public static string[] GetPrivateProfileSectionNames(string path)
@@ -77,7 +77,7 @@ internal static class IniProfileHelper
             return null;
         }
 
-        string local = Marshal.PtrToStringAnsi(pReturnedString, (int)bytesReturned).ToString();
+        string local = Marshal.PtrToStringAnsi(pReturnedString, (int)bytesReturned);
         Marshal.FreeCoTaskMem(pReturnedString);
         // The returned count covers a trailing NUL-terminated entry; dropping the last char before
         // splitting avoids an empty final element. Example: "a\0b\0" with 4 bytes becomes "a\0b"

@@ -107,7 +107,7 @@ internal class TSDictionary<TKey, TValue>
     private object _locker = new object();
     private Dictionary<TKey, TValue> _baseDic = new Dictionary<TKey, TValue>();
     private TimeSpan _timeout;
-    private bool _wf = true;
+    private bool _lockWholeTimeWhenForeach = true;
     /// <summary>
     /// Behavior is set whenever LockWholeTimeWhenForeach changes, but GetEnumerator reads the flag
     /// directly and does not use Behavior.
@@ -136,12 +136,12 @@ internal class TSDictionary<TKey, TValue>
     {
         get
         {
-            return this._wf;
+            return this._lockWholeTimeWhenForeach;
         }
         set
         {
-            this._wf = value;
-            if (this._wf)
+            this._lockWholeTimeWhenForeach = value;
+            if (this._lockWholeTimeWhenForeach)
             {
                 this.Behavior = new TSEnumeratorBehavior();
             }

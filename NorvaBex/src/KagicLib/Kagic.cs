@@ -51,11 +51,11 @@ namespace KagicLib
         public void Start()
         {
             object o;
-            var marshalErrMsg = COMSupport.Ole32.CoCreateInstance(Kagic_GUIDs.Constants.KagicCom_Guid, IntPtr.Zero, 4u, typeof(IKagicCOM).GUID, out o);
+            var hResult = COMSupport.Ole32.CoCreateInstance(Kagic_GUIDs.Constants.KagicCom_Guid, IntPtr.Zero, 4u, typeof(IKagicCOM).GUID, out o);
 
-            if (marshalErrMsg < 0)
+            if (hResult < 0)
             {
-                System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(marshalErrMsg);
+                System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(hResult);
             }
 
             _instance = (IKagicCOM)o;
@@ -66,12 +66,12 @@ namespace KagicLib
         /// Unlike Start(), a failing HRESULT is returned, not thrown. _instance then stays null and
         /// Initialized stays false.
         /// </summary>
-        public void Start(out int marshalErrMsg)
+        public void Start(out int hResult)
         {
             object o;
-            marshalErrMsg = COMSupport.Ole32.CoCreateInstance(Kagic_GUIDs.Constants.KagicCom_Guid, IntPtr.Zero, 4u, typeof(IKagicCOM).GUID, out o);
+            hResult = COMSupport.Ole32.CoCreateInstance(Kagic_GUIDs.Constants.KagicCom_Guid, IntPtr.Zero, 4u, typeof(IKagicCOM).GUID, out o);
 
-            if (marshalErrMsg < 0)
+            if (hResult < 0)
             {
                 return;
             }

@@ -28,9 +28,9 @@ namespace NorvaBex
 
                     if (!_kagic.Initialized)
                     {
-                        int marshalErrMsg = 0;
-                        _kagic.Start(out marshalErrMsg);
-                        if (marshalErrMsg < 0)
+                        int hResult = 0;
+                        _kagic.Start(out hResult);
+                        if (hResult < 0)
                         {
                             WriteLog("Kagic啟動失敗");
                             return 0;

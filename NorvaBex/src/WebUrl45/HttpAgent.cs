@@ -28,17 +28,17 @@ namespace WebUrl45
         {
             get
             {
-                var uri = string.Empty;
+                var query = string.Empty;
                 if (_data != null && _data.Count > 0)
                 {
                     if(HasUri && Uri.Contains("?")) 
-                        uri = uri + "&" + ParseUriString(_data);
+                        query = query + "&" + ParseUriString(_data);
                     else
-                        uri = uri + "?" + ParseUriString(_data);
+                        query = query + "?" + ParseUriString(_data);
                 }
 
 
-                return uri;
+                return query;
             }
         }
 
@@ -85,23 +85,23 @@ namespace WebUrl45
             try
             {
                 req = CreateHttpRequest(method);
-                var h = new HttpClient();
-                h.Timeout = TimeSpan.FromSeconds(Timeout);
-                ServicePointManager.ServerCertificateValidationCallback += IgnoreSSLCertificat;
-                HttpResponseMessage restfulService = await h.SendAsync(req);
-                if (restfulService != null)
+                var client = new HttpClient();
+                client.Timeout = TimeSpan.FromSeconds(Timeout);
+                ServicePointManager.ServerCertificateValidationCallback += IgnoreSSLCertificate;
+                HttpResponseMessage response = await client.SendAsync(req);
+                if (response != null)
                 {
-                    ResponseHeaders = restfulService.Content.Headers;
-                    ResponseCode = (int)restfulService.StatusCode;
-                    if (restfulService.IsSuccessStatusCode)
+                    ResponseHeaders = response.Content.Headers;
+                    ResponseCode = (int)response.StatusCode;
+                    if (response.IsSuccessStatusCode)
                     {
-                        var res = restfulService.Content.ReadAsByteArrayAsync().Result;
+                        var res = response.Content.ReadAsByteArrayAsync().Result;
                         ResponseBytes = res;
                         ResponseContent = Encoding.GetString(res);
                     }
                     else
                     {
-                        ResponseContent = restfulService.RequestMessage.ToString();
+                        ResponseContent = response.RequestMessage.ToString();
                     }
                 }
 
@@ -113,14 +113,13 @@ namespace WebUrl45
             }
             finally
             {
-                ServicePointManager.ServerCertificateValidationCallback -= IgnoreSSLCertificat;
+                ServicePointManager.ServerCertificateValidationCallback -= IgnoreSSLCertificate;
             }
 
-            var end = DateTime.Now;
-            ResponseTime = end - start;
+            ResponseTime = DateTime.Now - start;
         }
 
-        private bool IgnoreSSLCertificat(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
+        private bool IgnoreSSLCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
             if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.None)
                 return true;
@@ -278,7 +277,7 @@ namespace WebUrl45
             {
                 foreach (var header in _headers)
                 {
-                    request.Headers.Add(header.Key.ToString(), header.Value);
+                    request.Headers.Add(header.Key, header.Value);
                 }
             }
 
@@ -296,21 +295,20 @@ namespace WebUrl45
             switch (_http_content)
             {
                 case EHttpContentType.FormUrlEncodedContent:
-                    var p = new List<KeyValuePair<string, string>>();
+                    var pairs = new List<KeyValuePair<string, string>>();
                     if (HasData)
                         foreach (var item in _data)
                         {
                             foreach (var value in item.Value)
                             {
-                                p.Add(new KeyValuePair<string, string>(item.Key, value));
+                                pairs.Add(new KeyValuePair<string, string>(item.Key, value));
                             }
                         }
-                    return new FormUrlEncodedContent(p);
+                    return new FormUrlEncodedContent(pairs);
                 case EHttpContentType.Json:
-                    var c = new StringContent(this.ParseJsonString(_data), Encoding.UTF8, "application/json");
-                    return c;
+                    return new StringContent(this.ParseJsonString(_data), Encoding.UTF8, "application/json");
                 default:
-                    var agent = new MultipartFormDataContent();
+                    var form = new MultipartFormDataContent();
                     if (HasFile)
                     {
                         foreach (var item in _upload)
@@ -322,7 +320,7 @@ namespace WebUrl45
                                 {
                                     stream.Headers.ContentType = new MediaTypeHeaderValue(file.MimeType);
                                 }
-                                agent.Add(stream, item.Key, WebUtility.UrlEncode(file.FileName));
+                                form.Add(stream, item.Key, WebUtility.UrlEncode(file.FileName));
                             }
                         }
                     }
@@ -332,11 +330,11 @@ namespace WebUrl45
                         {
                             foreach (var value in item.Value)
                             {
-                                agent.Add(new StringContent(value), item.Key);
+                                form.Add(new StringContent(value), item.Key);
                             }
                         }
                     }
-                    return agent;
+                    return form;
             }
         }
 
