@@ -32,7 +32,7 @@ namespace Core.Setting
         {
             // The match is case-sensitive: only exactly "True" (what bool.ToString emits) sets the
             // flag, and "true", null or any other text gives false.
-            AppSend = str == "True" ? true : false;
+            AppSend = str == "True";
         }
 
         public string ToSerialize()
