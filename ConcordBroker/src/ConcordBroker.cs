@@ -1430,30 +1430,30 @@ namespace ConcordBroker
                     return;
                 }
 
-                string[] FtdcOrderResultField = result.Split('|');
+                string[] resultFields = result.Split('|');
 
-                if (FtdcOrderResultField.Length < 3)
+                if (resultFields.Length < 3)
                 {
                     return;
                 }
 
                 ParsedSuccess = true;
 
-                RtnCode = FtdcOrderResultField[1];
-                Message = FtdcOrderResultField[2];
+                RtnCode = resultFields[1];
+                Message = resultFields[2];
                 BrokerResultCode = ParseReturnCode(RtnCode);
 
-                if (FtdcOrderResultField[0].Length > 3)
+                if (resultFields[0].Length > 3)
                 {
-                    if (FtdcOrderResultField[0].Substring(0, 3).CompareTo("id=") == 0)
+                    if (resultFields[0].Substring(0, 3).CompareTo("id=") == 0)
                     {
                         int awid;
-                        int.TryParse(FtdcOrderResultField[0].Substring(3), out awid);
+                        int.TryParse(resultFields[0].Substring(3), out awid);
                         AxWorkID = awid;
                     }
                     else
                     {
-                        OrdKey = FtdcOrderResultField[0];
+                        OrdKey = resultFields[0];
                     }
                 }
             }
