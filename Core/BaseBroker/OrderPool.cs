@@ -51,9 +51,9 @@ namespace Core.BaseBroker
                     _pending.Add(reply);
                     return;
                 }
-                if (!string.IsNullOrEmpty(reply.ReportKey))
-                    _orders[reply.ReportKey] = order;
                 _dispatch(reply, order);
+                if (!string.IsNullOrEmpty(reply.ReportKey))
+                    Register(reply.ReportKey, order);
             }
         }
 
@@ -61,10 +61,8 @@ namespace Core.BaseBroker
         {
             _orders[key] = order;
             foreach (ReplyWork reply in _pending.Where(r => r.SearchKeys.Contains(key)).ToList())
-            {
-                _pending.Remove(reply);
-                SendWork(reply);
-            }
+                if (_pending.Remove(reply))
+                    SendWork(reply);
         }
 
         public void OnSendOk(ReplyWork reply, Order order)

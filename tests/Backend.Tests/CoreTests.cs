@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Core.BaseBroker;
 using Core.Setting;
 using NUnit.Framework;
@@ -38,7 +39,12 @@ namespace Backend.Tests
         public void SetUp()
         {
             _dispatched.Clear();
-            _pool = new OrderPool((reply, order) => _dispatched.Add(reply));
+            _pool = new OrderPool((reply, order) =>
+            {
+                _dispatched.Add(reply);
+                if (reply.Type == ReplyType.Send) _pool.OnSendOk(reply, order);
+                if (reply.Type == ReplyType.Order) _pool.OnOrderOk(reply, order);
+            });
             _order = new Order(AccRec.FetchAccRec("B1-A1"), new Symbol("TXF.202612", null, MarketType.TWSEOP, CommodityCategory.Future),
                 0, 3, OrderPType.Market, OrderEType.New, TimeInForce.Regular, "");
         }
@@ -69,6 +75,18 @@ namespace Backend.Tests
             // the report key of the held reply now finds the order too
             _pool.SendWork(ReplyWork.BuildDealReply("ACK2", 1, 100, null, "", null));
             Assert.That(_dispatched, Has.Count.EqualTo(2));
+        }
+
+        [Test]
+        public void RepliesWaitingOnAReportKeyFollowTheReplyThatRegistersIt()
+        {
+            _pool.SendWork(ReplyWork.BuildSendOKReply("W1", "A1", "", null));
+            _pool.SendWork(ReplyWork.BuildOrderOKReply("A1", "A1", "K1", "", null));
+            _pool.SendWork(ReplyWork.BuildDealReply("A1", 1, 100, null, "", null));
+
+            _pool.OnOrderSend("W1", _order);
+            Assert.That(_dispatched.Select(r => r.Type).ToArray(), Is.EqualTo(new[] { ReplyType.Send, ReplyType.Order, ReplyType.Deal }));
+            Assert.That(_order.State, Is.EqualTo(OrderState.Working));
         }
 
         [Test]
